@@ -219,7 +219,7 @@ namespace com.quavilor.tv.hotkey_service
             // Replaces any app already assigned to this key.
             Tizen.Applications.Preference.Set(hotkey, fullscreenId);
             // A downloadable app's title wins over the installed label.
-            string applicationLabel = downloadableApp?.Title ?? new ApplicationInfo(fullscreenId)?.Label;
+            string applicationLabel = downloadableApp?.Title ?? GetApplicationLabel(fullscreenId);
             if (fullscreenId.Equals(SEARCH_APP_ID))
             {
                 applicationLabel = HotkeyServiceTextResources.TextResource.Resources.COM_TV_SID_SEARCH;
