@@ -43,7 +43,7 @@ namespace com.quavilor.tv.hotkey_service
             base.OnCreate();
             // The timer is only wired up here; it first starts on the first received request, and
             // each Elapsed ends the service.
-            timer_.Elapsed += new System.Timers.ElapsedEventHandler(OnTimerElapsed);
+            timer_.Elapsed += OnTimerElapsed;
         }
 
         private void OnTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
