@@ -93,7 +93,7 @@ namespace com.quavilor.tv.hotkey_service
             string applicationLabel = applicationId;
             try
             {
-                applicationLabel = new ApplicationInfo(applicationId)?.Label;
+                applicationLabel = new ApplicationInfo(applicationId).Label;
             }
             catch (Exception e)
             {
@@ -251,7 +251,7 @@ namespace com.quavilor.tv.hotkey_service
             // Any request from the popup app is consumed here and returns true, even when it is
             // not the terms popup. It then never reaches hotkey handling or restarts the idle
             // timer.
-            if ((args.ReceivedAppControl?.CallerApplicationId)?.Equals(ALERT_SYS_POPUP_APP_ID) == true)
+            if (args.ReceivedAppControl?.CallerApplicationId == ALERT_SYS_POPUP_APP_ID)
             {
                 // The button click event is reached.
                 try
